@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace PriviDor;
+
+public partial class App : Application
+{
+}
