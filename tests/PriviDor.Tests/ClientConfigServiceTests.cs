@@ -32,4 +32,37 @@ public class ClientConfigServiceTests
         var lines = File.ReadAllLines(service.ConfigIniPath);
         Assert.Equal(new[] { "; comentario", "[Connection]", "ServerIP=127.0.0.1", "ServerPort=44405" }, lines[..4]);
     }
+
+    [Fact]
+    public void DisabledSoundSavesZeroAndEnabledAtZeroSavesFive()
+    {
+        var service = ClientFolder.Reset();
+
+        service.SaveGraphicsSettings(new ClientGraphicsSettings { SoundEnabled = false, SoundVolume = 8 });
+        Assert.Contains("SoundVolume=0", File.ReadAllLines(service.ConfigIniPath));
+        Assert.False(service.LoadGraphicsSettings().SoundEnabled);
+
+        service.SaveGraphicsSettings(new ClientGraphicsSettings { SoundEnabled = true, SoundVolume = 0 });
+        Assert.Contains("SoundVolume=5", File.ReadAllLines(service.ConfigIniPath));
+        Assert.True(service.LoadGraphicsSettings().SoundEnabled);
+    }
+
+    [Fact]
+    public void SizeOutsideThePresetsLoadsAsResolutionOne()
+    {
+        var service = ClientFolder.Reset("[Window]", "Width=2560", "Height=1440");
+        Assert.Equal(1, service.LoadGraphicsSettings().ResolutionId);
+    }
+
+    [Fact]
+    public void SetIniValueAddsMissingSectionOrKeyAndReplacesKeyWhateverItsCase()
+    {
+        var lines = new List<string> { "[Window]", "width = 800", "", "[Audio]", "SoundVolume=3" };
+
+        ClientConfigService.SetIniValue(lines, "Window", "Width", "1920");
+        ClientConfigService.SetIniValue(lines, "window", "Height", "1080");
+        ClientConfigService.SetIniValue(lines, "UI", "MaxScale", "150");
+
+        Assert.Equal(new[] { "[Window]", "Width=1920", "", "Height=1080", "[Audio]", "SoundVolume=3", "", "[UI]", "MaxScale=150" }, lines);
+    }
 }
