@@ -372,7 +372,7 @@ public class PatchService
         }
     }
 
-    private static string ResolveSafeClientPath(string clientDir, string relativePath)
+    internal static string ResolveSafeClientPath(string clientDir, string relativePath)
     {
         // Leading separators are trimmed because Path.Combine drops clientDir entirely when the
         // second part is rooted, so "/bin/x" must resolve under the client folder.
