@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using PriviDor.Models;
@@ -70,8 +71,7 @@ public sealed class PatchServiceTests : IDisposable
 
         Assert.Equal(PatchStatus.Failed, result.Status);
         Assert.Contains("integridad", result.Error);
-        Assert.False(Directory.Exists(Path.Combine(_root, "client/Data/Item")) &&
-                     Directory.EnumerateFiles(Path.Combine(_root, "client/Data/Item")).Any());
+        Assert.Empty(Directory.EnumerateFiles(Path.Combine(_root, "client/Data/Item")));
     }
 
     [Fact]
@@ -141,8 +141,7 @@ public sealed class PatchServiceTests : IDisposable
     {
         var content = Encoding.UTF8.GetBytes("launcher nuevo");
         _portal.Map("/launcher.exe", content);
-        string source = Write("launcher.exe", "launcher nuevo");
-        var entry = new PatchFileEntry { Path = "launcher.exe", Size = content.Length, Hash = await PatchService.ComputeSha256Async(source) };
+        var entry = new PatchFileEntry { Path = "launcher.exe", Size = content.Length, Hash = Convert.ToHexStringLower(SHA256.HashData(content)) };
         string target = Path.Combine(_root, "app/PriviDor.exe.update");
         var progress = new ProgressLog();
 
