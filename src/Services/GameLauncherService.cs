@@ -146,10 +146,12 @@ public class GameLauncherService
             }
         }
 
-        // Work directory must have the Data folder. If Main.exe is in the same folder as Data, use that folder.
-        string workingDir = Directory.Exists(Path.Combine(_configService.ClientDirectory, "Data"))
+        // Work directory must have the Data folder that HasClientDataDirectory accepted (with
+        // Player and Item): the client folder's own, else the base folder's.
+        string clientDataDir = Path.Combine(_configService.ClientDirectory, "Data");
+        string workingDir = Directory.Exists(Path.Combine(clientDataDir, "Player")) && Directory.Exists(Path.Combine(clientDataDir, "Item"))
             ? _configService.ClientDirectory
-            : Path.GetDirectoryName(exePath) ?? _configService.ClientDirectory;
+            : _configService.BaseDirectory;
 
         var psi = new ProcessStartInfo
         {

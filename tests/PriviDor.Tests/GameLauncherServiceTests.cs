@@ -26,6 +26,31 @@ public class GameLauncherServiceTests
     }
 
     [Fact]
+    public void LaunchGameRunsInTheFolderWhoseDataFolderIsComplete()
+    {
+        var config = ClientFolder.Reset("ServerIP=10.0.0.1");
+        Directory.CreateDirectory(Path.Combine(ClientFolder.Path, "Data"));
+        string baseData = Path.Combine(config.BaseDirectory, "Data");
+        Directory.CreateDirectory(Path.Combine(baseData, "Player"));
+        Directory.CreateDirectory(Path.Combine(baseData, "Item"));
+        string exe = Path.Combine(ClientFolder.Path, "Main.exe");
+        File.WriteAllText(exe, "#!/bin/sh\npwd > \"$0.cwd\"\n");
+        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        try
+        {
+            using var process = new GameLauncherService(config).LaunchGame("127.0.0.2", 44405, out var error);
+
+            Assert.Null(error);
+            Assert.True(process!.WaitForExit(10_000));
+            Assert.Equal(Path.GetFullPath(config.BaseDirectory).TrimEnd('/'), File.ReadAllText(exe + ".cwd").Trim());
+        }
+        finally
+        {
+            Directory.Delete(baseData, recursive: true);
+        }
+    }
+
+    [Fact]
     public void LaunchGameWithoutDataFolderNamesWhatIsMissing()
     {
         var config = ClientFolder.Reset("ServerIP=10.0.0.1");
