@@ -57,7 +57,8 @@ public class PatchService
         string root = Path.GetFullPath(clientDir);
         foreach (var name in new[] { "Main", "Soldevia", "SoldeviaGame", "main" })
         {
-            foreach (var p in System.Diagnostics.Process.GetProcessesByName(name))
+            var processes = System.Diagnostics.Process.GetProcessesByName(name);
+            foreach (var p in processes)
             {
                 try
                 {
@@ -65,7 +66,11 @@ public class PatchService
                     // processes; those are skipped and do not count as the game.
                     string exePath = p.MainModule?.FileName!;
                     if (exePath != null && Path.GetFullPath(exePath).StartsWith(root, StringComparison.OrdinalIgnoreCase))
+                    {
+                        // The ones after the match are not reached by the loop, so all are disposed here.
+                        foreach (var other in processes) other.Dispose();
                         return true;
+                    }
                 }
                 catch (Exception) { }
                 finally
@@ -533,7 +538,7 @@ public class PatchService
                     if (!backupPath.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase)) continue;
                     if (!File.Exists(backupPath))
                     {
-                        try { entry.ExtractToFile(backupPath, true); } catch { }
+                        entry.ExtractToFile(backupPath, true);
                     }
                 }
                 else if (!File.Exists(destinationPath) || !PreservedOnReinstall.Contains(entry.FullName, StringComparer.OrdinalIgnoreCase))
@@ -548,9 +553,10 @@ public class PatchService
                         {
                             entry.ExtractToFile(destinationPath, overwrite: true);
                         }
-                        catch (Exception)
+                        catch (IOException ex) when ((ex.HResult & 0xFFFF) is 32 or 33)
                         {
-                            // Omitir archivos que están en uso de forma segura
+                            // Omitir archivos que están en uso de forma segura (violación de uso
+                            // compartido o de bloqueo); cualquier otro error corta la instalación.
                         }
 
                         // Reports every 40th entry and at the last entry, to limit the number of
