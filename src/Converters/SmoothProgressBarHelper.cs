@@ -43,6 +43,8 @@ public static class SmoothProgressBarHelper
             // would be invisible.
             if (Math.Abs(newValue - currentValue) < 0.2)
             {
+                // A finished animation still holds Value; it is removed so the assignment shows.
+                pb.BeginAnimation(ProgressBar.ValueProperty, null);
                 pb.Value = newValue;
                 return;
             }
@@ -57,8 +59,7 @@ public static class SmoothProgressBarHelper
                 EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut }
             };
 
-            // The running animation holds Value, so later direct assignments to pb.Value are
-            // masked until it is replaced.
+            // The animation holds Value until it is replaced, or removed before a direct assignment.
             pb.BeginAnimation(ProgressBar.ValueProperty, animation);
         }
     }
