@@ -50,7 +50,7 @@ public class SelfUpdateService
     {
         var exePath = Environment.ProcessPath;
         if (string.IsNullOrEmpty(exePath)) return;
-        foreach (var leftover in new[] { exePath + StagedSuffix, exePath + ".update.tmp" })
+        foreach (var leftover in new[] { exePath + StagedSuffix, exePath + StagedSuffix + ".tmp" })
         {
             try { if (File.Exists(leftover)) File.Delete(leftover); }
             catch (IOException) { /* la copia actual todavía lo mantiene tomado un instante */ }

@@ -42,7 +42,7 @@ public class MainViewModel : System.ComponentModel.INotifyPropertyChanged
     /// Defaults only apply until LoadCurrentSettings overwrites them with the stored graphics
     /// settings.
     /// </summary>
-    private int _selectedResolutionId = 1;
+    private int _selectedResolutionId = ClientConfigService.DefaultResolutionId;
     private bool _windowMode = true;
     private bool _vSync = true;
     private bool _grass = true;
@@ -120,8 +120,8 @@ public class MainViewModel : System.ComponentModel.INotifyPropertyChanged
         var launcherArgs = Environment.GetCommandLineArgs();
         // "--updated" is passed by the self-update relaunch; it stops a second self-update check
         // in this run and shows the "updated" message.
-        _skipSelfUpdate = launcherArgs.Contains("--updated", StringComparer.OrdinalIgnoreCase);
-        _autoPlay = launcherArgs.Contains("--play", StringComparer.OrdinalIgnoreCase);
+        _skipSelfUpdate = launcherArgs.Contains(SelfUpdateService.UpdatedArgument, StringComparer.OrdinalIgnoreCase);
+        _autoPlay = launcherArgs.Contains(SelfUpdateService.PlayArgument, StringComparer.OrdinalIgnoreCase);
         // Runs before anything else touches the launcher files, so leftovers from a previous
         // self-update are cleared first.
         SelfUpdateService.CleanupLeftovers();
@@ -661,10 +661,9 @@ public class MainViewModel : System.ComponentModel.INotifyPropertyChanged
             await Task.Delay(500);
 
             // El relanzado lleva --updated para no volver a autoactualizarse.
-            var relaunchArgs = "--updated";
             // Hands off to the replacement step before shutting down; returning true tells
             // UpdateAsync to stop.
-            SelfUpdateService.ApplyAndRestart(staged, exePath, relaunchArgs);
+            SelfUpdateService.ApplyAndRestart(staged, exePath, SelfUpdateService.UpdatedArgument);
             System.Windows.Application.Current?.Dispatcher.Invoke(() =>
             {
                 System.Windows.Application.Current.Shutdown();
