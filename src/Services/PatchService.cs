@@ -64,7 +64,7 @@ public class PatchService
                 {
                     // Reading MainModule can throw for processes of other users or elevated
                     // processes; those are skipped and do not count as the game.
-                    string exePath = p.MainModule?.FileName!;
+                    string? exePath = p.MainModule?.FileName;
                     if (exePath != null && Path.GetFullPath(exePath).StartsWith(root, StringComparison.OrdinalIgnoreCase))
                     {
                         // The ones after the match are not reached by the loop, so all are disposed here.

@@ -436,7 +436,7 @@ public class MainViewModel : System.ComponentModel.INotifyPropertyChanged
         {
             if (!string.IsNullOrWhiteSpace(_config.ClientDownloadUrl))
             {
-                return _config.ClientDownloadUrl!;
+                return _config.ClientDownloadUrl;
             }
             return _config.WebApiUrl.TrimEnd('/') + "/api/descarga/zip";
         }
