@@ -333,13 +333,13 @@ public class GameLauncherService
         {
             // Only the first IPv4 entry is taken; a name that resolves solely to IPv6 falls
             // through to the final fallback rather than being written as an IPv6 literal.
-            var addresses = System.Net.Dns.GetHostEntry(host)
+            var address = System.Net.Dns.GetHostEntry(host)
                 .AddressList
                 .FirstOrDefault(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork); // IPv4
 
-            if (addresses != null)
+            if (address != null)
             {
-                var resolved = addresses.ToString();
+                var resolved = address.ToString();
                 return resolved == "127.0.0.1" ? "127.127.127.127" : resolved;
             }
         }
