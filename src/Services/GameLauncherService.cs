@@ -28,14 +28,14 @@ public class GameLauncherService
         string[] names = ["SoldeviaGame.exe", "Soldevia.exe", "Main.exe", "main.exe"];
         foreach (string name in names)
         {
-            string p1 = Path.Combine(_configService.ClientDirectory, name);
-            if (File.Exists(p1)) return p1;
+            string clientExePath = Path.Combine(_configService.ClientDirectory, name);
+            if (File.Exists(clientExePath)) return clientExePath;
         }
 
         foreach (string name in names)
         {
-            string p2 = Path.Combine(_configService.BaseDirectory, name);
-            if (File.Exists(p2)) return p2;
+            string baseExePath = Path.Combine(_configService.BaseDirectory, name);
+            if (File.Exists(baseExePath)) return baseExePath;
         }
 
         // Relative tools path for repository-relative instances
@@ -68,14 +68,14 @@ public class GameLauncherService
     /// </summary>
     public bool HasClientDataDirectory()
     {
-        string dataDir1 = Path.Combine(_configService.ClientDirectory, "Data");
+        string clientDataDir = Path.Combine(_configService.ClientDirectory, "Data");
         // A Data folder counts only if it has both Player and Item subfolders; an empty Data
         // folder is rejected.
-        if (Directory.Exists(Path.Combine(dataDir1, "Player")) && Directory.Exists(Path.Combine(dataDir1, "Item")))
+        if (Directory.Exists(Path.Combine(clientDataDir, "Player")) && Directory.Exists(Path.Combine(clientDataDir, "Item")))
             return true;
 
-        string dataDir2 = Path.Combine(_configService.BaseDirectory, "Data");
-        return Directory.Exists(Path.Combine(dataDir2, "Player")) && Directory.Exists(Path.Combine(dataDir2, "Item"));
+        string baseDataDir = Path.Combine(_configService.BaseDirectory, "Data");
+        return Directory.Exists(Path.Combine(baseDataDir, "Player")) && Directory.Exists(Path.Combine(baseDataDir, "Item"));
     }
 
     public bool CheckClientFiles(out string? missingFile)
